@@ -22,7 +22,7 @@ namespace TorteVik
             {
                 DataSet dsVersion = new DataSet();
                 Cursor = Cursors.WaitCursor;
-                string dynamicURl = "https://updates.example/BRATENIX/BRATENIX.rar";
+                string dynamicURl = System.Configuration.ConfigurationManager.AppSettings["UpdateURL"];
                 string appPath = Application.StartupPath;
                 string RARPath = appPath + @"\BRATENIX.rar";
                 string unrarPath = Application.StartupPath + @"\Rar.exe";

@@ -30,9 +30,9 @@ BEGIN
     END LOOP;
 END $$;
 
--- Refills tmpmonthTrans for the EmpCodes in Args: each day's first punch (Ddd_IN) and how late it was
--- against the person's shift (Ddd_L), both 'HH:mm', '00:00' for none.
-CREATE FUNCTION GenDailyRegReportMonthly(FromDt text, ToDt text, Args text) RETURNS void LANGUAGE plpgsql AS $$
+-- Refills tmpmonthTrans for the EmpCodes in Args, and returns it: each day's first punch (Ddd_IN) and how late
+-- it was against the person's shift (Ddd_L), both 'HH:mm', '00:00' for none.
+CREATE FUNCTION GenDailyRegReportMonthly(FromDt text, ToDt text, Args text) RETURNS SETOF tmpmonthTrans LANGUAGE plpgsql AS $$
 DECLARE
     day date;
 BEGIN
@@ -46,6 +46,7 @@ BEGIN
             JOIN EmpMaster e ON e.EmpCode = p.EmpCode LEFT JOIN ShiftMaster s ON s.ShiftCode = e.ShiftCode
             WHERE t.EmpCode = p.EmpCode', to_char(day, 'DD')) USING day;
     END LOOP;
+    RETURN QUERY SELECT * FROM tmpmonthTrans;
 END $$;
 
 -- The daily register of the EmpCodes in Args from FromDt to ToDt.

@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Npgsql;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // What the tests share: the database, the gateway's outbox and the mail server's mailbox that tests/run.sh starts.
+    static class Env
+    {
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        public static readonly string Outbox = Path.Combine(Root, "run", "outbox.jsonl");
+        public static readonly string Mailbox = Path.Combine(Root, "run", "mail", "new");
+
+        public static DataTable Sql(string sql, params object[] values)
+        {
+            using (NpgsqlConnection connection = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["Default"].ConnectionString))
+            using (NpgsqlCommand command = new NpgsqlCommand(sql, connection))
+            {
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                connection.Open();
+                DataTable table = new DataTable();
+                using (NpgsqlDataReader reader = command.ExecuteReader())
+                    table.Load(reader);
+                return table;
+            }
+        }
+
+        public static string[] Column(string sql)
+        {
+            return Sql(sql).Rows.Cast<DataRow>().Select(row => row[0].ToString()).ToArray();
+        }
+
+        // Empties the tables, the outbox and the mailbox; adds the school's alert settings, stored one character below.
+        public static void Reset()
+        {
+            Sql("TRUNCATE DmpTerminalData, BKPDmpTerminalData, AllDataSub, EmpArriveStatus, PresentAlert, AlertConfig, LogHistory, "
+                + "EmpMaster, ShiftMaster, tShiftallocation, Configuration, DeviceMaster, tblScheduleLogs, tmpmonthTrans");
+            File.WriteAllText(Outbox, "");
+            foreach (string mail in Directory.GetFiles(Mailbox))
+                File.Delete(mail);
+            Func<string, string> below = text => new string(text.Select(c => (char)(c - 1)).ToArray());
+            Sql("INSERT INTO AlertConfig VALUES (1, 10, 'school', @p0, @p1, @p2, @p3, @p4, @p5, @p6, 2525, false)",
+                below("smsuser"), below("secret"), below("SCHOOL"), below("http://127.0.0.1:8035/Service.asmx"),
+                below("alerts@school.test"), below("mailpass"), below("127.0.0.1"));
+        }
+
+        public static string[] Mails()
+        {
+            return Directory.GetFiles(Mailbox).Select(File.ReadAllText).ToArray();
+        }
+
+        public static void Setting(string key, string value)
+        {
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
+            settings[key] = value;
+        }
+
+        // Waits, if need be, so that a test's alert run falls within the minute in which it was set up.
+        public static void StartOfMinute()
+        {
+            if (DateTime.Now.Second > 45)
+                Thread.Sleep((61 - DateTime.Now.Second) * 1000);
+        }
+    }
+}

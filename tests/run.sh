@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Installs what the build and the tests need, starts the stand-ins, builds both parts and runs the tests.
+set -e
+cd "$(dirname "$0")/.."
+apt-get update -q >/dev/null
+DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete postgresql python3-aiosmtpd libarchive-tools \
+    xvfb xauth xdotool >/dev/null
+bash stubs/services.sh
+dotnet build Attendance.slnx -v q -nologo
+MONO_IOMAP=all xvfb-run -a mono "$(dotnet nuget locals global-packages -l | cut -d' ' -f2)xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Tests.dll

@@ -1,11 +1,14 @@
 using System;
-using System.Collections.Specialized;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Npgsql;
 using Xunit;
 
@@ -54,16 +57,29 @@ namespace Tests
                 below("alerts@school.test"), below("mailpass"), below("127.0.0.1"));
         }
 
-        public static string[] Mails()
+        // What the gateway was sent: "sms MobileNo MsgText" or "notification SourceId SourceTypeId NotificationText".
+        public static string[] Sent()
         {
-            return Directory.GetFiles(Mailbox).Select(File.ReadAllText).ToArray();
+            return File.ReadAllLines(Outbox).Select(line => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line))
+                .Select(entry => string.Join(" ", entry.Values)).ToArray();
         }
 
+        // Each mail received, as "To | Subject | the attachment's text", ordered by subject.
+        public static string[] Mails()
+        {
+            return Directory.GetFiles(Mailbox).Select(File.ReadAllText).Select(mail => string.Join(" | ",
+                    Regex.Match(mail, "^To: (.*?)\r?$", RegexOptions.Multiline).Groups[1].Value,
+                    Regex.Match(mail, "^Subject: (.*?) On :", RegexOptions.Multiline).Groups[1].Value,
+                    Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(mail, "attachment;.*?\r?\n\r?\n([A-Za-z0-9+/=\r\n]+)").Groups[1].Value)).Trim()))
+                .OrderBy(mail => mail.Split('|')[1]).ToArray();
+        }
+
+        // Changes a setting of App.config for the run: Mono's AppSettings is a copy of the section that the program reads.
         public static void Setting(string key, string value)
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(settings, false);
-            settings[key] = value;
+            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Configuration configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(system);
+            configuration.AppSettings.Settings[key].Value = value;
         }
 
         // Waits, if need be, so that a test's alert run falls within the minute in which it was set up.

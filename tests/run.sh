@@ -7,4 +7,5 @@ DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete postgresql py
     xvfb xauth xdotool >/dev/null
 bash stubs/services.sh
 dotnet build Attendance.slnx -v q -nologo
-MONO_IOMAP=all xvfb-run -a mono "$(dotnet nuget locals global-packages -l | cut -d' ' -f2)xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Tests.dll
+cd tests/bin
+MONO_IOMAP=all xvfb-run -a mono xunit.console.exe Tests.dll -noappdomain

@@ -54,15 +54,7 @@ namespace Tests
             Assert.Equal(new[] { "0" }, Env.Column("SELECT EmpCode FROM LogHistory"));
 
             Shift(0, "Both");
-            Env.Setting("MachineConnect", "true");
-            try
-            {
-                process.EmpArriveDataProcess();
-            }
-            finally
-            {
-                Env.Setting("MachineConnect", "false");
-            }
+            Env.WithSetting("MachineConnect", "true", () => new RFIDProcess().EmpArriveDataProcess());
             Assert.Empty(Env.Mails());
             Assert.Empty(Env.Sent());
             Assert.Equal(new[] { "0" }, Env.Column("SELECT count(*) FROM tmpmonthTrans"));

@@ -4,11 +4,11 @@ using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using System.Xml.Linq;
 using Npgsql;
 using Xunit;
 
@@ -74,12 +74,23 @@ namespace Tests
                 .OrderBy(mail => mail.Split('|')[1]).ToArray();
         }
 
-        // Changes a setting of App.config for the run: Mono's AppSettings is a copy of the section that the program reads.
-        public static void Setting(string key, string value)
+        // Runs action in a domain of its own, whose App.config has key set to value.
+        public static void WithSetting(string key, string value, CrossAppDomainDelegate action)
         {
-            object system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            Configuration configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(system);
-            configuration.AppSettings.Settings[key].Value = value;
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Descendants("add").Single(add => (string)add.Attribute("key") == key).SetAttributeValue("value", value);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
+            config.Save(file);
+            AppDomain domain = AppDomain.CreateDomain(key, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
+            try
+            {
+                domain.DoCallBack(action);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(file);
+            }
         }
 
         // Waits, if need be, so that a test's alert run falls within the minute in which it was set up.

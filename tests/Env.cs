@@ -74,13 +74,19 @@ namespace Tests
                 .OrderBy(mail => mail.Split('|')[1]).ToArray();
         }
 
+        public static void Setting(string configFile, string key, string value)
+        {
+            XDocument config = XDocument.Load(configFile);
+            config.Descendants("add").Single(add => (string)add.Attribute("key") == key).SetAttributeValue("value", value);
+            config.Save(configFile);
+        }
+
         // Runs action in a domain of its own, whose App.config has key set to value.
         public static void WithSetting(string key, string value, CrossAppDomainDelegate action)
         {
-            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            config.Descendants("add").Single(add => (string)add.Attribute("key") == key).SetAttributeValue("value", value);
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
-            config.Save(file);
+            File.Copy(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, file);
+            Setting(file, key, value);
             AppDomain domain = AppDomain.CreateDomain(key, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
             try
             {

@@ -24,8 +24,7 @@ namespace Tests
         // Runs the updater pointed at address until it ends, pressing its message box away; returns whether the box showed.
         private bool Update(string address)
         {
-            string config = Path.Combine(folder, "TorteVik.exe.config");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("https://updates.example/BRATENIX/BRATENIX.rar", address));
+            Env.Setting(Path.Combine(folder, "TorteVik.exe.config"), "UpdateURL", address);
             ProcessStartInfo start = new ProcessStartInfo("mono", "TorteVik.exe") { WorkingDirectory = folder, UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MONO_PATH"] = folder;

@@ -1171,6 +1171,7 @@ namespace EvneNor
 
         public void BeepSound()
         {
+            Console.Beep();
         }
 
 

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 
 namespace EvneNor
@@ -12,7 +13,8 @@ namespace EvneNor
                 process.ProcessData();
                 process.RFID_SMS_Present();
                 process.EmpArriveDataProcess();
-                Thread.Sleep(60000);
+                DateTime now = DateTime.Now;
+                Thread.Sleep(60000 - now.Second * 1000 - now.Millisecond); // the next pass at the next minute
             }
         }
     }

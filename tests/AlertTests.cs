@@ -69,11 +69,14 @@ namespace Tests
             Assert.Empty(Env.Sent());
 
             Shift(0, "Late_Absent");
+            Env.Sql("INSERT INTO PresentAlert VALUES (10, 'principal@school.test', 1, 1, false)");
             process.EmpArriveDataProcess();
             string[] mails = Env.Mails();
-            Assert.Equal(2, mails.Length);
-            Assert.StartsWith("office@school.test | Student Absent Report | 3\tMeera", mails[0]);
-            Assert.StartsWith("office@school.test | Student Late Report | 2\tKiran", mails[1]);
+            Assert.Equal(4, mails.Length);
+            Assert.Contains(mails, mail => mail.StartsWith("office@school.test | Student Absent Report | 3\tMeera"));
+            Assert.Contains(mails, mail => mail.StartsWith("principal@school.test | Student Absent Report | 3\tMeera"));
+            Assert.Contains(mails, mail => mail.StartsWith("office@school.test | Student Late Report | 2\tKiran"));
+            Assert.Contains(mails, mail => mail.StartsWith("principal@school.test | Student Late Report | 2\tKiran"));
             Assert.Equal(new[] { "sms 9000000003 Meera is Not arriave yet  " }, Env.Sent());
         }
     }

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -96,6 +97,19 @@ namespace Tests
             {
                 AppDomain.Unload(domain);
                 File.Delete(file);
+            }
+        }
+
+        public static bool Listening(int port)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", port).Close();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
             }
         }
 

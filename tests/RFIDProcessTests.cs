@@ -72,6 +72,22 @@ namespace Tests
 
             string log = Path.Combine(Application.StartupPath, "Log", "logfile_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
             Assert.Contains("  :" + message, File.ReadAllText(log));
+
+            // With no log folder to write in, the error goes to LogHistory.
+            Env.Reset();
+            string folder = Path.Combine(Application.StartupPath, "Log");
+            Directory.Move(folder, folder + ".saved");
+            File.WriteAllText(folder, "");
+            try
+            {
+                process.LogWrite(message);
+            }
+            finally
+            {
+                File.Delete(folder);
+                Directory.Move(folder + ".saved", folder);
+            }
+            Assert.Equal(new[] { "1000" }, Env.Column("SELECT GroupId FROM LogHistory"));
         }
     }
 }

@@ -96,7 +96,7 @@ namespace EvneNor
                 sQuery = "Select * From DmpTerminalData";
                 Ds = cf.GetDataset(sQuery);
 
-                if(Ds == null && !(Ds.Tables.Count > 0))
+                if(Ds == null || !(Ds.Tables.Count > 0))
                     return;
                 if (Ds.Tables[0].Rows.Count <= 0)
                     return;
@@ -220,7 +220,7 @@ namespace EvneNor
                         {
                             sQuery = "SELECT DISTINCT  1 FROM tShiftallocation WHERE SHIFTCODE = " + int.Parse(Ds1.Tables[0].Rows[j]["ShiftCode"].ToString()) + "";
                             DsEmp = cf.GetDataset(sQuery);
-                            if (DsEmp != null || DsEmp.Tables.Count > 0)
+                            if (DsEmp != null && DsEmp.Tables.Count > 0)
                             {
                                 if (DsEmp.Tables[0].Rows.Count > 0)
                                     sQuery = "select DISTINCT E.EMPCODE FROM AllDataSub A INNER JOIN tShiftallocation S ON S.ShiftCode =A.ShiftCode  INNER JOIN EmpMaster E ON E.EmpCode= S.EmpCode AND A.Attn_Dt = '" + DateTime.Now.Date.ToString("yyyy-MM-dd") + "' AND A.ShiftCode =" + int.Parse(Ds1.Tables[0].Rows[j]["ShiftCode"].ToString()) + "";
@@ -232,7 +232,7 @@ namespace EvneNor
 
                             DsEmp = cf.GetDataset(sQuery);
                             EmpCode = string.Empty;
-                            if (DsEmp != null || DsEmp.Tables.Count > 0)
+                            if (DsEmp != null && DsEmp.Tables.Count > 0)
                             {
                                 for (int i = 0; i < DsEmp.Tables[0].Rows.Count; i++)
                                 {
@@ -574,8 +574,7 @@ namespace EvneNor
                
                 sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (" + 1000 + ",0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") +"',0,0,'" +Ex.Message.ToString().Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
 
-                cf.GetDataset(sQuery);
-                LogWrite(Ex.Message);
+                try { cf.GetDataset(sQuery); } catch (Exception) { }
             }
         }
 
@@ -595,8 +594,6 @@ namespace EvneNor
                 sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (" + 1000 + ",0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "',0,0,'" + Ex.Message.ToString().Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
 
                 cf.GetDataset(sQuery);
-                
-                LogWrite(Ex.Message);
             }
         }
 
@@ -635,27 +632,28 @@ namespace EvneNor
         {
             try
             {
-                MailMessage mail = new MailMessage();
-                SmtpClient SmtpServer = new SmtpClient();
+                using (MailMessage mail = new MailMessage())
+                using (SmtpClient SmtpServer = new SmtpClient())
+                {
+                    mail.From = new MailAddress(SenderMailId);
+                    mail.To.Add(new MailAddress(EmailTo));
+                    mail.Subject = SubjectText;
+                    mail.Body = BodyText;
+                    SmtpServer.Port = SMTPPort;
+                    SmtpServer.Host = SMTPServer;
 
-                mail.From = new MailAddress(SenderMailId);
-                mail.To.Add(new MailAddress(EmailTo));
-                mail.Subject = SubjectText;
-                mail.Body = BodyText;
-                SmtpServer.Port = SMTPPort;
-                SmtpServer.Host = SMTPServer;
+                    SmtpServer.EnableSsl = SSLEnable;
+                    SmtpServer.UseDefaultCredentials = false;
+                    SmtpServer.Credentials = new System.Net.NetworkCredential(SenderMailId, EmailPassword);
+                    SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
+                    System.Net.Mail.Attachment attachment;
 
-                SmtpServer.EnableSsl = SSLEnable;
-                SmtpServer.UseDefaultCredentials = false;
-                SmtpServer.Credentials = new System.Net.NetworkCredential(SenderMailId, EmailPassword);
-                SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
-                System.Net.Mail.Attachment attachment;
+                    attachment = new System.Net.Mail.Attachment(PDFFileName);
 
-                attachment = new System.Net.Mail.Attachment(PDFFileName);
+                    mail.Attachments.Add(attachment);
 
-                mail.Attachments.Add(attachment);
-
-                SmtpServer.Send(mail);
+                    SmtpServer.Send(mail);
+                }
 
                 sQuery = "Update LogHistory Set IsEmail= 1 Where GroupId = " + GroupId;
                 cf.GetDataset(sQuery);
@@ -845,9 +843,10 @@ namespace EvneNor
                             SendEmail(Ds.Tables[0].Rows[i]["EmailId"].ToString(), "Arrived Status Report", Subject, PDFFileName);
                         }
 
-                        if (StatusId != 11 || StatusId != 21 || StatusId != 12 || StatusId != 22)
+                        if ((StatusId != 11 || StatusId != 21 || StatusId != 12 || StatusId != 22) && IsSms == 0)
                         {
-                            SendSMS(EmpCodestr, StatusId, short.Parse(Ds.Tables[0].Rows[i]["IsSMS"].ToString()));
+                            IsSms = short.Parse(Ds.Tables[0].Rows[i]["IsSMS"].ToString());
+                            SendSMS(EmpCodestr, StatusId, IsSms);
                         }
                     }
                 }
@@ -998,7 +997,7 @@ namespace EvneNor
                                     DateTime d = DateTime.Parse(Ds.Tables[0].Rows[j]["IN_"].ToString());
                                     InTime = string.Format("{0:HH:mm}", d);
 
-                                    sQuery = "Select * From EmpArriveStatus Where SourceTypeId=" + Ds.Tables[0].Rows[j]["SourceTypeId"] + " AND SourceId= " + Ds.Tables[0].Rows[j]["SourceId"] + " And InTime = '" + InTime + "'";
+                                    sQuery = "Select * From EmpArriveStatus Where InDate = '" + DateTime.Now.Date.ToString("yyyy-MM-dd 00:00:00.000") + "' AND SourceTypeId=" + Ds.Tables[0].Rows[j]["SourceTypeId"] + " AND SourceId= " + Ds.Tables[0].Rows[j]["SourceId"] + " And InTime = '" + InTime + "'";
                                     DsStd = cf.GetDataset(sQuery);
 
                                     if (DsStd == null || DsStd.Tables.Count <= 0 || DsStd.Tables[0].Rows.Count == 0)
@@ -1028,6 +1027,7 @@ namespace EvneNor
                 DataSet outdataValue = new DataSet();
                 string WsReply = string.Empty;
                 List<NotificationList> listNotification = new List<NotificationList>();
+                List<string> sentUpdates = new List<string>();
                 NotificationList notification = new NotificationList();
                 string lUrl = ConfigurationManager.AppSettings["BiometricServiceURL"].ToString();
 
@@ -1105,7 +1105,7 @@ namespace EvneNor
                             dt.Rows.Add(row);
                         }
 
-                        if (outdataValue.Tables[0].Rows[0]["IsNotification"].ToString().Equals("True") && int.Parse(ds1.Tables[0].Rows[i]["SourceTypeId"].ToString()) == AlertStud)
+                        if (outdataValue.Tables[0].Rows.Count > 0 && outdataValue.Tables[0].Rows[0]["IsNotification"].ToString().Equals("True") && int.Parse(ds1.Tables[0].Rows[i]["SourceTypeId"].ToString()) == AlertStud)
                         {
                             notification = new NotificationList();
                             notification.SourceId = long.Parse(ds1.Tables[0].Rows[i]["EmpId"].ToString());
@@ -1117,7 +1117,7 @@ namespace EvneNor
                             listNotification.Add(notification);
                         }
 
-                        if (outdataValue.Tables[0].Rows[0]["IsNotification"].ToString().Equals("True") && int.Parse(ds1.Tables[0].Rows[i]["SourceTypeId"].ToString()) == AlertEmp)
+                        if (outdataValue.Tables[0].Rows.Count > 0 && outdataValue.Tables[0].Rows[0]["IsNotification"].ToString().Equals("True") && int.Parse(ds1.Tables[0].Rows[i]["SourceTypeId"].ToString()) == AlertEmp)
                         {
                             notification = new NotificationList();
                             notification.SourceId = long.Parse(ds1.Tables[0].Rows[i]["EmpId"].ToString());
@@ -1132,7 +1132,7 @@ namespace EvneNor
 
                         sQuery = " Update EmpArriveStatus set IsSMS = 1 Where SourceTypeId =" + ds1.Tables[0].Rows[i]["SourceTypeId"] + " And SourceId = " + ds1.Tables[0].Rows[i]["SourceId"] + " AND InTime ='" + ds1.Tables[0].Rows[i]["InTime"].ToString() + "'";
 
-                        cf.GetDataset(sQuery);
+                        sentUpdates.Add(sQuery);
                     }
                 }
                 ds.Clear();
@@ -1143,6 +1143,8 @@ namespace EvneNor
                     com.blogdns.mobi1.Service ws = new com.blogdns.mobi1.Service();
                     WsReply = ws.SendSMS(ds, SMSUSer, SMSPassword, SMSSenderId);
                 }
+                foreach (string update in sentUpdates)
+                    cf.GetDataset(update);
 
                 if (ConfigurationManager.AppSettings["SendAlert"] == "1" && listNotification.Count > 0)
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -65,9 +64,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "served", "new1.txt"), "one");
             File.WriteAllText(Path.Combine(folder, "served", "new2.txt"), "two");
             Run("bsdtar", "--format zip -cf \"" + folder + "/served/BRATENIX.rar\" -C \"" + folder + "/served\" new1.txt new2.txt");
-            server = Process.Start(new ProcessStartInfo("python3", "-m http.server 8041 --bind 127.0.0.1") { WorkingDirectory = Path.Combine(folder, "served"), UseShellExecute = false });
-            for (int i = 0; i < 50 && !Listening(8041); i++)
-                Thread.Sleep(100);
+            Serve();
 
             Assert.True(Update("http://127.0.0.1:8041/BRATENIX.rar"));
 
@@ -88,19 +85,21 @@ namespace Tests
             Assert.Contains("- Message: Downloading Error-", File.ReadAllText(log));
             Assert.Equal(before, Directory.GetFiles(folder));
             StopRfidProgram();
+
+            // An archive that Rar.exe can't unpack is kept, and no success is shown.
+            File.WriteAllText(Path.Combine(folder, "served", "BRATENIX.rar"), "not an archive");
+            Serve();
+            Assert.False(Update("http://127.0.0.1:8041/BRATENIX.rar"));
+            Assert.Contains("- Message: Upgrading Error-", File.ReadAllText(log));
+            Assert.True(File.Exists(Path.Combine(folder, "BRATENIX.rar")));
+            StopRfidProgram();
         }
 
-        private static bool Listening(int port)
+        private void Serve()
         {
-            try
-            {
-                new TcpClient("127.0.0.1", port).Close();
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
+            server = Process.Start(new ProcessStartInfo("python3", "-m http.server 8041 --bind 127.0.0.1") { WorkingDirectory = Path.Combine(folder, "served"), UseShellExecute = false });
+            for (int i = 0; i < 50 && !Env.Listening(8041); i++)
+                Thread.Sleep(100);
         }
 
         public void Dispose()

@@ -56,14 +56,18 @@ namespace TorteVik
                             Console.WriteLine("Please Wait New Version Upgrading in Progress...");
                             string arguments = RARPath;
                             string extractionPath = Application.StartupPath;
-                            Process unrarprocess = new Process();
-                            unrarprocess.StartInfo.FileName = unrarPath;
-                            unrarprocess.StartInfo.CreateNoWindow = true;
-                            unrarprocess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                            unrarprocess.EnableRaisingEvents = false;
-                            unrarprocess.StartInfo.Arguments = String.Format(@"x -o+ ""{0}"" ""{1}""", arguments, extractionPath);
-                            unrarprocess.Start();
-                            unrarprocess.WaitForExit();
+                            using (Process unrarprocess = new Process())
+                            {
+                                unrarprocess.StartInfo.FileName = unrarPath;
+                                unrarprocess.StartInfo.CreateNoWindow = true;
+                                unrarprocess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                                unrarprocess.EnableRaisingEvents = false;
+                                unrarprocess.StartInfo.Arguments = String.Format(@"x -o+ ""{0}"" ""{1}""", arguments, extractionPath);
+                                unrarprocess.Start();
+                                unrarprocess.WaitForExit();
+                                if (unrarprocess.ExitCode != 0)
+                                    throw new Exception("Rar.exe exit code " + unrarprocess.ExitCode);
+                            }
                             Application.DoEvents();
                             Application.DoEvents();
                             if (System.IO.File.Exists(RARPath))
@@ -92,6 +96,7 @@ namespace TorteVik
                 Cursor.Current = Cursors.Default;
                 this.ErrorLog("Download Error-", ex);
                 Console.WriteLine("Download Error-" + ex.Message);
+                Application.Exit();
             }
         }
         public long GetErrLineNo(ref Exception exc)
@@ -99,7 +104,7 @@ namespace TorteVik
             int i = 0;
             try
             {
-                i = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.LastIndexOf(' ')));
+                i = new StackTrace(exc, true).GetFrame(0).GetFileLineNumber();
             }
             catch
             {
@@ -141,11 +146,11 @@ namespace TorteVik
                     {
                         if (exException == null)
                         {
-                            File.WriteAllText(path + DateTime.Now.ToString("dd-MM-yyyy-") + "ErrorVersionUpdate.log", Environment.NewLine + DateTime.Now + "- Message: " + Message);
+                            File.AppendAllText(path + DateTime.Now.ToString("dd-MM-yyyy-") + "ErrorVersionUpdate.log", Environment.NewLine + DateTime.Now + "- Message: " + Message);
                         }
                         else
                         {
-                            File.WriteAllText(path + DateTime.Now.ToString("dd-MM-yyyy-") + "ErrorVersionUpdate.log", Environment.NewLine + DateTime.Now + "- Message: " + Message + ", Error: " + exException.ToString() + ", LineNo: " + this.GetErrLineNo(ref exException));
+                            File.AppendAllText(path + DateTime.Now.ToString("dd-MM-yyyy-") + "ErrorVersionUpdate.log", Environment.NewLine + DateTime.Now + "- Message: " + Message + ", Error: " + exException.ToString() + ", LineNo: " + this.GetErrLineNo(ref exException));
                         }
                     }
                 }

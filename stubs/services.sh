@@ -9,7 +9,7 @@ mkdir -p run
 service postgresql start >/dev/null
 if [ -z "$(su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'rfid'\"")" ]; then
     su postgres -c "psql -q -c \"CREATE ROLE rfid LOGIN PASSWORD 'rfid'\" -c 'CREATE DATABASE rfid OWNER rfid'"
-    PGPASSWORD=rfid psql -q -h 127.0.0.1 -U rfid -d rfid -v ON_ERROR_STOP=1 -f stubs/mssql.sql -f 002_EvneNor/Database/schema.sql
+    PGPASSWORD=rfid psql -q -h 127.0.0.1 -U rfid -d rfid -v ON_ERROR_STOP=1 -f stubs/mssql.sql -f EvneNor/Database/schema.sql
 fi
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 listening 8035 || (nohup python3 stubs/gateway.py 8035 run/outbox.jsonl >run/gateway.log 2>&1 &)

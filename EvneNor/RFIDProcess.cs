@@ -290,8 +290,8 @@ namespace EvneNor
                
                 ReportPath = Environment.CurrentDirectory + "\\Report\\";
 
-                string PresentPara = "D" + DateTime.Now.Day.ToString("00") + "_L";
-                string LatePara = "D" + DateTime.Now.Day.ToString("00") + "_IN";
+                string LateColumn = "D" + DateTime.Now.Day.ToString("00") + "_L";
+                string InColumn = "D" + DateTime.Now.Day.ToString("00") + "_IN";
 
                 DataSet Ds = new DataSet();
                 Ds = cf.GetDataset(sQuery);
@@ -375,7 +375,7 @@ namespace EvneNor
                                 else if (Ds.Tables[0].Rows[i]["AlertTo"].ToString().Equals("2"))
                                     AlertTypeId = AlertEmp; //Employee
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans  t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + PresentPara + " <> '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans  t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + LateColumn + " <> '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -383,7 +383,7 @@ namespace EvneNor
                                         LateStudCode = LateStudCode + DsEmp.Tables[0].Rows[j]["EmpCode"].ToString() + ",";
                                     }
                                 }
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + PresentPara + " <> '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + LateColumn + " <> '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -393,7 +393,7 @@ namespace EvneNor
                                 }
 
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + LatePara + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + InColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -402,7 +402,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  Right JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + LatePara + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  Right JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + InColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -411,7 +411,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  RIGHT JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + LatePara + " <> '00:00' AND " + PresentPara + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  RIGHT JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -420,7 +420,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + LatePara + " <> '00:00' AND " + PresentPara + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)

@@ -57,8 +57,7 @@ namespace EvneNor
         {
             try
             {
-                DataSet Ds = new DataSet();
-                Ds = cf.GetDataset("Select * From AlertConfig");
+                DataSet Ds = cf.GetDataset("Select * From AlertConfig");
                 if (Ds != null || Ds.Tables.Count > 0)
                 {
                     if (Ds.Tables[0].Rows.Count > 0)
@@ -209,12 +208,11 @@ namespace EvneNor
                     }
 
                     int Cnt = 0;
-                    DataSet Ds1 = new DataSet();
-                    Ds1 = cf.GetDatasetWithConnection("SapphireRFID", "select ShiftCode,ShiftName,convert(varchar(5), GETDATE(), 108),convert(varchar(5),  DATEADD(MINUTE,AlterGraceTime,StartTime), 108) FROM ShiftMaster where convert(varchar(5), DATEADD(MINUTE,AlterGraceTime,StartTime), 108) = convert(varchar(5), GETDATE(), 108)"); // Check Which Shift has alert time arrives
+                    DataSet Ds1 = cf.GetDatasetWithConnection("SapphireRFID", "select ShiftCode,ShiftName,convert(varchar(5), GETDATE(), 108),convert(varchar(5),  DATEADD(MINUTE,AlterGraceTime,StartTime), 108) FROM ShiftMaster where convert(varchar(5), DATEADD(MINUTE,AlterGraceTime,StartTime), 108) = convert(varchar(5), GETDATE(), 108)"); // Check Which Shift has alert time arrives
 
                     if (Ds1 != null && Ds1.Tables[0].Rows.Count > 0)
                     {
-                        Cnt = int.Parse(Ds1.Tables[0].Rows.Count.ToString());
+                        Cnt = Ds1.Tables[0].Rows.Count;
                         ShiftTime = string.Empty;
                         for (int j = 0; j < Cnt; j++)
                         {
@@ -293,8 +291,7 @@ namespace EvneNor
                 string LateColumn = "D" + DateTime.Now.Day.ToString("00") + "_L";
                 string InColumn = "D" + DateTime.Now.Day.ToString("00") + "_IN";
 
-                DataSet Ds = new DataSet();
-                Ds = cf.GetDataset(sQuery);
+                DataSet Ds = cf.GetDataset(sQuery);
                 string StudCode,EmpCode;
                 if (Ds != null || Ds.Tables.Count > 0)
                 {
@@ -308,13 +305,13 @@ namespace EvneNor
 
                             AlertTypeId = 0;
                             if (Ds.Tables[0].Rows[0]["AlertTo"].ToString().Equals("1"))
-                                AlertTypeId = 2001; //Student
+                                AlertTypeId = AlertStud; //Student
                             else if (Ds.Tables[0].Rows[0]["AlertTo"].ToString().Equals("2"))
-                                AlertTypeId = 3; //Employee
+                                AlertTypeId = AlertEmp; //Employee
 
                             if (AlertTypeId == AlertStud)
                             {
-                                DsEmp = cf.GetDataset("SELECT E.EmpCode,E.SourceTypeId FROM EmpMaster E  LEFT JOIN tmpmonthTrans t ON E.EmpCode = t.EmpCode WHERE E.SourceTypeID= " + (int)AlertStud + "");
+                                DsEmp = cf.GetDataset("SELECT E.EmpCode,E.SourceTypeId FROM EmpMaster E  LEFT JOIN tmpmonthTrans t ON E.EmpCode = t.EmpCode WHERE E.SourceTypeID= " + AlertStud + "");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int i = 0; i < DsEmp.Tables[0].Rows.Count; i++)
@@ -326,7 +323,7 @@ namespace EvneNor
 
                             if (AlertTypeId == AlertEmp)
                             {
-                                DsEmp = cf.GetDataset("SELECT E.EmpCode,E.SourceTypeId FROM EmpMaster E  LEFT JOIN tmpmonthTrans t ON E.EmpCode = t.EmpCode WHERE E.SourceTypeID= " + (int)AlertEmp + "");
+                                DsEmp = cf.GetDataset("SELECT E.EmpCode,E.SourceTypeId FROM EmpMaster E  LEFT JOIN tmpmonthTrans t ON E.EmpCode = t.EmpCode WHERE E.SourceTypeID= " + AlertEmp + "");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int i = 0; i < DsEmp.Tables[0].Rows.Count; i++)
@@ -375,7 +372,7 @@ namespace EvneNor
                                 else if (Ds.Tables[0].Rows[i]["AlertTo"].ToString().Equals("2"))
                                     AlertTypeId = AlertEmp; //Employee
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans  t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + LateColumn + " <> '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans  t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertStud + " AND " + LateColumn + " <> '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -383,7 +380,7 @@ namespace EvneNor
                                         LateStudCode = LateStudCode + DsEmp.Tables[0].Rows[j]["EmpCode"].ToString() + ",";
                                     }
                                 }
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + LateColumn + " <> '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertEmp + " AND " + LateColumn + " <> '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -393,7 +390,7 @@ namespace EvneNor
                                 }
 
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + InColumn + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertStud + " AND " + InColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -402,7 +399,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  Right JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + InColumn + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  Right JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertEmp + " AND " + InColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -411,7 +408,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  RIGHT JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertStud + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  RIGHT JOIN EmpMaster E ON E.EmpCode = t.EmpCode WHERE E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertStud + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -420,7 +417,7 @@ namespace EvneNor
                                     }
                                 }
 
-                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + (int)AlertEmp + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
+                                DsEmp = cf.GetDataset("SELECT t.EmpCode,E.SourceTypeId FROM tmpmonthTrans t  INNER JOIN EmpMaster E ON E.EmpCode = t.EmpCode AND E.DeptCode = " + Ds.Tables[0].Rows[i]["DeptCode"] + " AND E.SourceTypeID= " + AlertEmp + " AND " + InColumn + " <> '00:00' AND " + LateColumn + " = '00:00'");
                                 if (DsEmp != null || DsEmp.Tables.Count > 0)
                                 {
                                     for (int j = 0; j < DsEmp.Tables[0].Rows.Count; j++)
@@ -572,7 +569,7 @@ namespace EvneNor
             catch (Exception Ex)
             {
                
-                sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (" + 1000 + ",0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") +"',0,0,'" +Ex.Message.ToString().Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
+                sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (1000,0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") +"',0,0,'" +Ex.Message.Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
 
                 try { cf.GetDataset(sQuery); } catch (Exception) { }
             }
@@ -591,7 +588,7 @@ namespace EvneNor
             }
             catch (Exception Ex)
             {
-                sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (" + 1000 + ",0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "',0,0,'" + Ex.Message.ToString().Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
+                sQuery = "Insert Into LogHistory (GroupId,EmpCode,ShiftCode,TransactionDate,StartTime,EndTime,IsSMS,IsEmail,sMessage,MsgType,LastDataDownload,InternetStatus,DeviceStatus,PunchTime) Values  (1000,0,0,CONVERT(VARCHAR(10), GETDATE(), 110),'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "',0,0,'" + Ex.Message.Replace("'", "''") + "',0,'" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000") + "','1','0','--')";
 
                 cf.GetDataset(sQuery);
             }
@@ -646,11 +643,7 @@ namespace EvneNor
                     SmtpServer.UseDefaultCredentials = false;
                     SmtpServer.Credentials = new System.Net.NetworkCredential(SenderMailId, EmailPassword);
                     SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
-                    System.Net.Mail.Attachment attachment;
-
-                    attachment = new System.Net.Mail.Attachment(PDFFileName);
-
-                    mail.Attachments.Add(attachment);
+                    mail.Attachments.Add(new Attachment(PDFFileName));
 
                     SmtpServer.Send(mail);
                 }
@@ -964,9 +957,7 @@ namespace EvneNor
                     {
                         if (lDs.Tables[0].Rows[i]["AlertFor"].Equals("Both") || lDs.Tables[0].Rows[i]["AlertFor"].Equals("Present"))
                         {
-                            string qry = string.Empty;
-
-                            qry = "select min(In_OUT_time) AS IN_,A.EmpCode,E.DeptCode,E.EmpId,convert(varchar(12),Attn_dt,110) as Attn_dt,A.ShiftCode,E.SourceTypeId,E.SourceId from AllDataSub  A INNER JOIN EmpMaster E ON E.EmpCode=A.EmpCode Where E.DeptCode = " + lDs.Tables[0].Rows[i]["DeptCode"] + " AND Attn_Dt = '" + DateTime.Now.Date.ToString("yyyy-MM-dd 00:00:00.000") + "' Group by A.EmpCode,E.DeptCode,E.EmpId,Attn_dt,A.ShiftCode,E.SourceTypeId,E.SourceId Order By Attn_dt,A.EmpCode";
+                            string qry = "select min(In_OUT_time) AS IN_,A.EmpCode,E.DeptCode,E.EmpId,convert(varchar(12),Attn_dt,110) as Attn_dt,A.ShiftCode,E.SourceTypeId,E.SourceId from AllDataSub  A INNER JOIN EmpMaster E ON E.EmpCode=A.EmpCode Where E.DeptCode = " + lDs.Tables[0].Rows[i]["DeptCode"] + " AND Attn_Dt = '" + DateTime.Now.Date.ToString("yyyy-MM-dd 00:00:00.000") + "' Group by A.EmpCode,E.DeptCode,E.EmpId,Attn_dt,A.ShiftCode,E.SourceTypeId,E.SourceId Order By Attn_dt,A.EmpCode";
 
                             Ds = cf.GetDataset(qry);
 

@@ -20,7 +20,6 @@ namespace TorteVik
         {
             try
             {
-                DataSet dsVersion = new DataSet();
                 Cursor = Cursors.WaitCursor;
                 string dynamicURl = System.Configuration.ConfigurationManager.AppSettings["UpdateURL"];
                 string appPath = Application.StartupPath;
@@ -42,8 +41,7 @@ namespace TorteVik
                 }
                 if (downloaded)
                 {
-                    bool exists = System.IO.File.Exists(RARPath);
-                    if (!exists)
+                    if (!System.IO.File.Exists(RARPath))
                     {
                         this.ErrorLog("File Not Exist On : " + RARPath, null);
                         Console.WriteLine("File Not Exist On : " + RARPath);
@@ -54,15 +52,13 @@ namespace TorteVik
                         try
                         {
                             Console.WriteLine("Please Wait New Version Upgrading in Progress...");
-                            string arguments = RARPath;
-                            string extractionPath = Application.StartupPath;
                             using (Process unrarprocess = new Process())
                             {
                                 unrarprocess.StartInfo.FileName = unrarPath;
                                 unrarprocess.StartInfo.CreateNoWindow = true;
                                 unrarprocess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 unrarprocess.EnableRaisingEvents = false;
-                                unrarprocess.StartInfo.Arguments = String.Format(@"x -o+ ""{0}"" ""{1}""", arguments, extractionPath);
+                                unrarprocess.StartInfo.Arguments = String.Format(@"x -o+ ""{0}"" ""{1}""", RARPath, appPath);
                                 unrarprocess.Start();
                                 unrarprocess.WaitForExit();
                                 if (unrarprocess.ExitCode != 0)
@@ -116,8 +112,7 @@ namespace TorteVik
             try
             {
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\BRATENIX\\UpdateVersion_ErrorLog\\";
-                bool exists = Directory.Exists(path);
-                if (!exists)
+                if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                     if (exException == null)
